@@ -26,13 +26,14 @@ namespace AlraTec
         internal Channel Publish(string id, string version, Dictionary<string, string> files, string[] deleted = null, string[] deletedList = null)
         {
             string dir = Path.Combine(_root, id);
+            var entries = new List<object>();
             foreach (var f in files)
             {
                 string p = FilePath(id, f.Key);
                 Directory.CreateDirectory(Path.GetDirectoryName(p));
                 File.WriteAllText(p, f.Value);
+                entries.Add(new { path = f.Key, size = new FileInfo(p).Length, sha256 = Hashing.Sha256File(p) });
             }
-            var entries = files.Keys.Select(k => new { path = k, size = new FileInfo(FilePath(id, k)).Length, sha256 = Hashing.Sha256File(FilePath(id, k)) });
             File.WriteAllText(Path.Combine(dir, "altero_manifest.json"), JsonSerializer.Serialize(new { files = entries, deleted = deleted ?? new string[0] }));
             File.WriteAllText(Path.Combine(dir, "altero_version.json"), JsonSerializer.Serialize(new { version = version, notes = "notes " + version }));
             string list = Path.Combine(dir, "deleted_files.json");
