@@ -396,9 +396,11 @@ namespace AlraTec
             finally
             {
                 // Cancelling here also ends the ticker loop on success; the ticker is then awaited
-                // so it cannot raise Progress after this method returns.
+                // so it cannot raise Progress after this method returns, and the linked source is
+                // disposed to drop its registration on the caller's token.
                 cts.Cancel();
                 try { await ticker.ConfigureAwait(false); } catch { }
+                cts.Dispose();
             }
             report(null);
         }
