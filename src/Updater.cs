@@ -343,14 +343,14 @@ namespace AlraTec
                 try
                 {
                     lock (current) current.Add(e.Path);
-                    long before = 0;
+                    long reported = 0;
                     // The callback's total counts every byte reported for this file across all
                     // retries, so a restarted transfer is counted again in bytesDone.
-                    await DownloadOneAsync(e, n => { Interlocked.Add(ref bytesDone, n); before += n; }, cts.Token).ConfigureAwait(false);
+                    await DownloadOneAsync(e, n => { Interlocked.Add(ref bytesDone, n); reported += n; }, cts.Token).ConfigureAwait(false);
                     // A file that was already complete, or a retry that restarted from zero, can
                     // report fewer bytes than its size here; topping up to e.Size keeps the
                     // overall byte total aligned with totalBytes.
-                    if (before < e.Size) Interlocked.Add(ref bytesDone, e.Size - before);
+                    if (reported < e.Size) Interlocked.Add(ref bytesDone, e.Size - reported);
                     Interlocked.Increment(ref filesDone);
                     Interlocked.Add(ref result.BytesDownloaded, e.Size);
                     Interlocked.Increment(ref result.Downloaded);
