@@ -191,8 +191,7 @@ namespace AlraTec
                     {
                         ct.ThrowIfCancellationRequested();
                         string p = Dest(e.Path);
-                        bool protectedPath = ProtectedPaths.IsProtected(e.Path);
-                        if (protectedPath)
+                        if (ProtectedPaths.IsProtected(e.Path))
                         {
                             if (!File.Exists(p)) toDownload.Add(e); else result.Skipped++;
                         }
